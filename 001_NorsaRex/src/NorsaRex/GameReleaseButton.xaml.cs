@@ -44,7 +44,7 @@ namespace NorsaRex
         {
             // When not installed, items are only disabled and keep their visibility; otherwise all
             // are shown and enabled unless the profile is busy.
-            if (m_releaseProfile_DC.GameState == EGameState.eNotInstalled)
+            if (m_releaseProfile_DC.GameState == WpfUtil.EGameState.EGameState_NotPresent)
             {
                 //Disable all menu options if the game isn't installed.
                 foreach (MenuItem item in contextMenu_ReleaseOptions.Items)

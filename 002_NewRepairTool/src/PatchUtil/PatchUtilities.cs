@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Reflection;
 using System.Xml;
-using WpfUtil;
 using System.Security.Policy;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using NewRepairTool;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using System.Windows;

@@ -1649,7 +1649,7 @@ namespace PatchBotNS
                 newpfp.PatchOp = patchOp;
                 switch (patchOp)
                 {
-                    case PatchUtil.EPatchOp.ePatchOp_Patch:
+                    case EPatchOp.ePatchOp_Patch:
                         try
                         {
                             // Apply the patch using xdelta3 tool.
@@ -1664,7 +1664,7 @@ namespace PatchBotNS
                         }
                         break;
 
-                    case PatchUtil.EPatchOp.ePatchOp_New:
+                    case EPatchOp.ePatchOp_New:
                         if (!isPatchFileDir)
                         {
                             // Just copy it over.

@@ -1,0 +1,25 @@
+using System;
+using PatchUtil;
+using Xunit;
+
+namespace JaltevoTests
+{
+    public class PatchTargetTests
+    {
+        [Fact]
+        public void GetPatchTargetFromString_ReadsBackEveryTargetNameButTest()
+        {
+            foreach (EPatchTarget target in Enum.GetValues(typeof(EPatchTarget)))
+            {
+                if (target == EPatchTarget.eInvalidTarget || target == EPatchTarget.eTestStage)
+                {
+                    continue;
+                }
+
+                Assert.Equal(target, PatchUtilities.GetPatchTargetFromString(PatchUtilities.getPatchTargetString(target)));
+            }
+
+            Assert.Equal(EPatchTarget.ePublicTest, PatchUtilities.GetPatchTargetFromString("pts"));
+        }
+    }
+}
