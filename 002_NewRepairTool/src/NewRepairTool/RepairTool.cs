@@ -54,6 +54,16 @@ namespace NewRepairTool
                 log.ScrollToEnd();
         }
 
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            m_rtm.OnLoadedCommand.Execute(null);
+        }
+
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            m_rtm.OnClosingCommand.Execute(null);
+        }
+
         private RepairToolModel m_rtm;
 
 

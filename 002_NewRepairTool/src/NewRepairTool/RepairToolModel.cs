@@ -819,18 +819,18 @@ namespace NewRepairTool
 		{
 			try
 			{
-				log("Cleaning game.cfg.");
+				log("Cleaning shader cache.");
 
-				if (File.Exists(a_userFolder + "\\game.cfg"))
+				if (Directory.Exists(a_userFolder + "\\Shaders"))
 				{
-					PatchUtil.PatchUtilities.SafeDeleteFile(a_userFolder + "\\game.cfg");
+					PatchUtil.PatchUtilities.SafeDeleteDir(a_userFolder + "\\Shaders");
 				}
 
 				log(" -Cleaned!" + System.Environment.NewLine);
 			}
 			catch (Exception e2)
 			{
-				string strExceptionMsg = "Caught an exception while cleaning game.cfg!" + System.Environment.NewLine + "   " + e2.Message;
+				string strExceptionMsg = "Caught an exception while cleaning the shader cache!" + System.Environment.NewLine + "   " + e2.Message;
 				log(strExceptionMsg);
 			}
 		}
