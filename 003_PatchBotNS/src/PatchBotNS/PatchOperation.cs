@@ -24,7 +24,7 @@ namespace PatchBotNS
             }
 
             string operationString = a_inputString.Substring(0, 2);
-            string relativePath = a_inputString.Substring(4, a_inputString.Length - 4);
+            string relativePath = a_inputString.Substring(3, a_inputString.Length - 3);
 
             parseOperation(operationString);
 
