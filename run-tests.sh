@@ -5,8 +5,14 @@ cd "$(dirname "$0")"
 
 if ! command -v mono >/dev/null 2>&1; then
   apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete gcc
 fi
+
+# The stand-in for the Windows shell's Saved Games lookup (stubs/shell32): Mono finds it for
+# shell32.dll as libshell32.so on LD_LIBRARY_PATH.
+mkdir -p bin/stubs
+gcc -shared -fPIC -o bin/stubs/libshell32.so stubs/shell32/shell32.c
+export LD_LIBRARY_PATH="$PWD/bin/stubs${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 # The code's paths use backslashes; Mono maps them.
 export MONO_IOMAP=all
