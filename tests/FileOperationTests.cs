@@ -42,6 +42,16 @@ namespace JaltevoTests
         }
 
         [Fact]
+        public void SafeCopyFileAndSafeMoveFileThrowWhenTheSourceIsMissing()
+        {
+            using (TempDir dir = new TempDir())
+            {
+                Assert.ThrowsAny<IOException>(() => PatchUtilities.SafeCopyFile(dir.Path + "missing.pak", dir.Path + "game.pak"));
+                Assert.ThrowsAny<IOException>(() => PatchUtilities.SafeMoveFile(dir.Path + "missing.pak", dir.Path + "game.pak"));
+            }
+        }
+
+        [Fact]
         public void SafeDeleteDirRemovesAFolderOfReadOnlyFiles()
         {
             using (TempDir dir = new TempDir())

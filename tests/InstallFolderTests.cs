@@ -39,6 +39,7 @@ namespace JaltevoTests
         [InlineData(EPatchTarget.eStage, null, "JALTEVO Stage")]
         [InlineData(EPatchTarget.eProduction, "sys_user_folder = \"My Saves\"", "My Saves")]
         [InlineData(EPatchTarget.eStage, "r_fullscreen=1\nSYS_USER_FOLDER=\"\"", "JALTEVO Stage")]
+        [InlineData(EPatchTarget.eStable, "sys_user_folder = \"\"", "JALTEVO Stable")]
         public void GetSaveDirFollowsSystemCfg(EPatchTarget a_target, string a_systemCfg, string a_expectedSubdir)
         {
             using (TempDir game = new TempDir())

@@ -7,11 +7,11 @@ namespace JaltevoTests
     public class PatchTargetTests
     {
         [Fact]
-        public void GetPatchTargetFromString_ReadsBackEveryTargetNameButTest()
+        public void GetPatchTargetFromString_ReadsBackEveryTargetName()
         {
             foreach (EPatchTarget target in Enum.GetValues(typeof(EPatchTarget)))
             {
-                if (target == EPatchTarget.eInvalidTarget || target == EPatchTarget.eTestStage)
+                if (target == EPatchTarget.eInvalidTarget)
                 {
                     continue;
                 }

@@ -52,12 +52,15 @@ namespace JaltevoTests
             Dictionary<string, string> bodies = new Dictionary<string, string>();
             bodies["live/tagged.pak"] = "tagged";
             bodies["live/plain.pak"] = "plain";
+            bodies["live/quoted.pak"] = "quoted";
             using (TestHttpServer server = new TestHttpServer(bodies))
             {
                 server.ETags["live/tagged.pak"] = "\"abc:12\"";
+                server.ETags["live/quoted.pak"] = "\"def\"";
                 Downloader downloader = new Downloader();
 
                 Assert.Equal("abc", downloader.GetRemoteMD5Hash(server.BaseUrl + "live/tagged.pak"));
+                Assert.Equal("def", downloader.GetRemoteMD5Hash(server.BaseUrl + "live/quoted.pak"));
                 Assert.Equal("No MD5 tag", downloader.GetRemoteMD5Hash(server.BaseUrl + "live/plain.pak"));
             }
         }

@@ -469,6 +469,14 @@ namespace NewRepairTool
 
 		private void scan_complete(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (e.Error != null)
+			{
+				log("Scan failed: " + e.Error.Message + System.Environment.NewLine);
+				setMainStatus("");
+				setControlsAblility(true);
+				return;
+			}
+
 			log("Scan complete" + System.Environment.NewLine);
 			setMainStatus("");
 
@@ -495,7 +503,7 @@ namespace NewRepairTool
 
 		private void fix_complete(object sender, RunWorkerCompletedEventArgs e)
 		{
-			log("Issues fixed!");
+			log(e.Error == null ? "Issues fixed!" : "Could not fix the issues: " + e.Error.Message);
 			setMainStatus("");
 
 			setControlsAblility(true);
@@ -612,7 +620,7 @@ namespace NewRepairTool
 				if (thisFile.FullName == Path.Combine(m_rootGameDir, "system.cfg"))
 				{
 					Downloader remoteMD5Dow = new Downloader();
-					thisInfo.RemoteHash = remoteMD5Dow.GetRemoteMD5Hash("http://patch-server.example/patch/Stage/live/system.cfg");
+					thisInfo.RemoteHash = remoteMD5Dow.GetRemoteMD5Hash("https://patch-server.example/patch/Stage/live/system.cfg");
 					return;
 				}
 			}
@@ -642,7 +650,7 @@ namespace NewRepairTool
 
 				log("Fixing mismatched files.");
 
-				mismatchedItems.ForEach(f => processMismatch(f, alternateLocations, a_settings, iIndex++, iTotal));
+				mismatchedItems.ForEach(f => processMismatch(f, alternateLocations, a_settings, ++iIndex, iTotal));
 
 				log(" -Fixed!" + System.Environment.NewLine);
 				setSubStatus("");
@@ -652,7 +660,7 @@ namespace NewRepairTool
 				string exMsg = "Caught an exception while fixing mismatched files!" + System.Environment.NewLine + ex.Message + System.Environment.NewLine + System.Environment.NewLine + "Terminating repair process." + System.Environment.NewLine + System.Environment.NewLine;
 
 				log(exMsg);
-				return;
+				throw;
 			}
 
 			if (a_settings.Options.Consolidate)
@@ -716,6 +724,7 @@ namespace NewRepairTool
 				string downloadDest = a_thisInfo.FullPath + "_fresh";
 
 				Downloader dow = new Downloader();
+				dow.reportProgress = new Downloader.ReportProgress(onDownloadProgressChanged);
 				string strResult = downloadSingleFile(dow, downloadDest, a_thisInfo.DownloadPath, false, false);
 				if (strResult == "-1")
 				{
@@ -882,9 +891,10 @@ namespace NewRepairTool
 				request.Method = "HEAD";
 
 				HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+				HttpStatusCode statusCode = response.StatusCode;
 				response.Close();
 
-				return (response.StatusCode == HttpStatusCode.OK);
+				return (statusCode == HttpStatusCode.OK);
 			}
 			catch
 			{
@@ -1028,7 +1038,7 @@ namespace NewRepairTool
 
 		private string getPatchServerBaseUri()
 		{
-			string returnValue = "http://patch-server.example/patch/";
+			string returnValue = "https://patch-server.example/patch/";
 
 			switch (m_patchTarget)
 			{
@@ -1038,7 +1048,7 @@ namespace NewRepairTool
 				case EPatchTarget.eProduction: returnValue += "Production/"; break;
 				case EPatchTarget.ePublicTest: returnValue += "PublicTest/"; break;
 				case EPatchTarget.eTournament: returnValue += "Tournament/"; break;
-				case EPatchTarget.eTestStage: returnValue = "http://test-patch-server.example/test/"; break;
+				case EPatchTarget.eTestStage: returnValue = "https://test-patch-server.example/test/"; break;
 				default:
 					throw new ArgumentException("Needs to be set to qa, main, or live", "patchTarget");
 

@@ -184,9 +184,10 @@ namespace PatchUtil
                     if (response.Headers.Keys[i] == "ETag")
                     {
                         // Takes the text after the first character up to the first ':'; a header
-                        // of "\"abc:1\"" gives "abc". The header must contain ':' after its first
-                        // character.
-                        newpchversion = response.Headers[i].Substring(1, (response.Headers[i].IndexOf(':') - 1));
+                        // of "\"abc:1\"" gives "abc". One without a ':', such as "\"abc\"", gives
+                        // the tag without its quotes.
+                        int colon = response.Headers[i].IndexOf(':');
+                        newpchversion = (colon > 0) ? response.Headers[i].Substring(1, colon - 1) : response.Headers[i].Trim('"');
                         hasMd5 = true;
                         break;
                     }
@@ -213,8 +214,10 @@ namespace PatchUtil
         public string DownloadSingleFile(string a_downloadTarget, string a_downloadUrl, bool bForRepair = false, bool bDeleteOriginal = false)
         {
             // Returns the ETag-derived version, or "No MD5 tag", on success or skip; "-1" when
-            // space runs out or a retry is declined; "StopDownload" after StopDownload().
+            // space runs out or a retry is declined; "StopDownload" when StopDownload() is called
+            // during it.
             ResetEverything();
+            m_bStopDownload = false;
 
             long totalBytesReceived = 0;
 
@@ -267,7 +270,8 @@ namespace PatchUtil
                     {
                         if (response.Headers.Keys[j] == "ETag")
                         {
-                            newpchversion = response.Headers[j].Substring(1, (response.Headers[j].IndexOf(':') - 1));
+                            int colon = response.Headers[j].IndexOf(':');
+                            newpchversion = (colon > 0) ? response.Headers[j].Substring(1, colon - 1) : response.Headers[j].Trim('"');
                             hasMd5 = true;
                             break;
                         }
@@ -401,6 +405,7 @@ namespace PatchUtil
                             logLine("Not enough room on " + Path.GetPathRoot(orphanFilePath) + " drive!");
                             MessageBox.Show("The drive containing your temp folder doesn't have enough space for the download.  Please restart the patcher and specify a new location for your temp folder, or free up space on your " + Path.GetPathRoot(orphanFilePath) + " drive.", "Not Enough Space!", MessageBoxButton.OK);
                             writeFile.Close();
+                            stopDownloadTimer();
                             // "-1" is returned without the rename; the partial file stays for a
                             // later resume.
                             return "-1";
@@ -470,16 +475,19 @@ namespace PatchUtil
                     {
                         logLine("Retrying...");
                         // The retry re-enters the loop, which re-queries the server and resumes
-                        // from the bytes already written.
+                        // from the bytes already written, which m_startingBytes then counts.
+                        m_receivedBytes = 0;
                         continue;
                     }
 
                     logLine(string.Format("Error downloading files - {0}", e.Message));
+                    stopDownloadTimer();
                     // Declining keeps the partial file, so a later call resumes from it.
                     return "-1";
                 }
                 catch (Exception ex)
                 {
+                    writeFile.Close();
                     logLine("Caught an unexpected error: " + ex.Message);
                     throw new Exception("Caught an exception in DownloadSingleFile()", ex);
                 }
@@ -541,7 +549,7 @@ namespace PatchUtil
 
         /// <summary>
         /// Static, so it affects every instance; the flag is read between chunks of the read loop
-        /// and before the final rename.
+        /// and before the final rename, and the next DownloadSingleFile clears it.
         /// </summary>
         public static void StopDownload()
         {

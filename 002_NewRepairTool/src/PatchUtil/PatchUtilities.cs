@@ -43,9 +43,8 @@ namespace PatchUtil
         public static string RootAssetDirectory = "";
 
         /// <summary>
-        /// Inverse of GetPatchTargetFromString except for eTestStage, whose "Test" is not parsed
-        /// back. The returned name is part of registry key paths and of the default save folder
-        /// name.
+        /// Inverse of GetPatchTargetFromString. The returned name is part of registry key paths and
+        /// of the default save folder name.
         /// </summary>
         public static string getPatchTargetString( EPatchTarget patchTarget )
         {
@@ -85,9 +84,8 @@ namespace PatchUtil
         }
 
         /// <summary>
-        /// Case-insensitive match. "pts" is accepted as an alias for PublicTest. "test" is not
-        /// recognised and throws like any other unknown string. A null argument throws from
-        /// ToLower.
+        /// Case-insensitive match. "pts" is accepted as an alias for PublicTest. An unknown string
+        /// throws, and so does a null argument, from ToLower.
         /// </summary>
         public static EPatchTarget GetPatchTargetFromString( String s_PatchTarget )
         {
@@ -114,6 +112,10 @@ namespace PatchUtil
             else if ( s_PatchTarget.ToLower() == "tournament" )
             {
                 return EPatchTarget.eTournament;
+            }
+            else if ( s_PatchTarget.ToLower() == "test" )
+            {
+                return EPatchTarget.eTestStage;
             }
             else
             {
@@ -522,6 +524,10 @@ namespace PatchUtil
                     File.Copy( sourcePath, destPath, true );
                     File.SetAttributes( destPath, prevAttributes );
                 }
+                else
+                {
+                    throw;
+                }
             }
         }
 
@@ -562,6 +568,10 @@ namespace PatchUtil
                     File.Delete( destPath ); //Delete the destination file since we can't move onto it
                     File.Move( sourcePath, destPath );
                     File.SetAttributes( destPath, prevAttributes );
+                }
+                else
+                {
+                    throw;
                 }
             }
 
@@ -718,7 +728,7 @@ namespace PatchUtil
                         // Splitting on every '=' keeps only the text up to a second '=' in the
                         // value.
                         string[] parts = line.Split( new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries );
-                        if ( parts.Length < 2 || parts[1] == "\"\"" )
+                        if ( parts.Length < 2 || parts[1].Trim().Replace( "\"", "" ) == "" )
                         {
                             //The value isn't specified, so use the default directory
                             subdir = defaultDir;
@@ -795,8 +805,9 @@ namespace PatchUtil
                 HttpWebRequest request = WebRequest.Create( a_url ) as HttpWebRequest;
                 request.Method = "HEAD";
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                HttpStatusCode statusCode = response.StatusCode;
                 response.Close();
-                return ( response.StatusCode == HttpStatusCode.OK );
+                return ( statusCode == HttpStatusCode.OK );
             }
             catch
             {
