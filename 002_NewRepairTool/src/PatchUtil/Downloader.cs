@@ -349,6 +349,8 @@ namespace PatchUtil
                 // 200000 ms is 200 s to get the response; stream reads are governed by
                 // ReadWriteTimeout instead.
                 webReq.Timeout = 200000;
+                if (m_bForceNullProxy)
+                    webReq.Proxy = null;
                 
                 if (hasOrphanFile)
                 {
@@ -488,6 +490,7 @@ namespace PatchUtil
                 catch (Exception ex)
                 {
                     writeFile.Close();
+                    stopDownloadTimer();
                     logLine("Caught an unexpected error: " + ex.Message);
                     throw new Exception("Caught an exception in DownloadSingleFile()", ex);
                 }

@@ -202,6 +202,17 @@ namespace PatchUtil
             {
                 throw new Exception( "Caught an exception while trying to find the install location subkey", ex );
             }
+            finally
+            {
+                if ( machineKey != null )
+                {
+                    machineKey.Close();
+                }
+                if ( gameKey != null )
+                {
+                    gameKey.Close();
+                }
+            }
 
             if ( !Directory.Exists( jaltevoDir ) )
             {

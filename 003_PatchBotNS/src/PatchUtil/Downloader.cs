@@ -163,8 +163,9 @@ namespace PatchUtil
                 {
                     if (response.Headers.Keys[i] == "ETag")
                     {
-                        // Get MD5 from ETag
-                        sMD5Hash = response.Headers[i].Substring(1, response.Headers[i].IndexOf(':') - 1);
+                        // Get MD5 from ETag; one without a ':' is the tag without its quotes
+                        int colon = response.Headers[i].IndexOf(':');
+                        sMD5Hash = (colon > 0) ? response.Headers[i].Substring(1, colon - 1) : response.Headers[i].Trim('"');
                         bHasMD5Tag = true;
                         break;
                     }
@@ -189,6 +190,7 @@ namespace PatchUtil
         public string DownloadSingleFile(string a_downloadTarget, string a_downloadUrl, bool bForRepair = false, bool bDeleteOriginal = false)
         {
             ResetEverything();
+            m_bStopDownload = false;
             long bytes_received = 0;
             string md5Hash = "-1";
             m_bForRepair = bForRepair;
@@ -236,8 +238,9 @@ namespace PatchUtil
                     {
                         if (response.Headers.Keys[i] == "ETag")
                         {
-                            // Get MD5 from ETag
-                            md5Hash = response.Headers[i].Substring(1, response.Headers[i].IndexOf(':') - 1);
+                            // Get MD5 from ETag; one without a ':' is the tag without its quotes
+                            int colon = response.Headers[i].IndexOf(':');
+                            md5Hash = (colon > 0) ? response.Headers[i].Substring(1, colon - 1) : response.Headers[i].Trim('"');
                             bHasMD5Tag = true;
                             break;
                         }
@@ -302,6 +305,10 @@ namespace PatchUtil
                 webReq.CachePolicy = noCachePolicy;
                 webReq.KeepAlive = false;
                 webReq.Timeout = 200000;
+                if (m_bForceNullProxy)
+                {
+                    webReq.Proxy = null;
+                }
 
                 // File already exists, so resume
                 if (fileExists)
@@ -343,6 +350,8 @@ namespace PatchUtil
                         {
                             logLine("Not enough room on " + Path.GetPathRoot(downloadFileName) + " drive!");
                             MessageBox.Show("The drive containing your temp folder doesn't have enough space for the download.  Please restart the patcher and specify a new location for your temp folder, or free up space on your " + Path.GetPathRoot(downloadFileName) + " drive.", "Not Enough Space!", MessageBoxButton.OK);
+                            localFileStream.Close();
+                            stopDownloadTimer();
                             return "-1";
                         }
 
@@ -405,14 +414,19 @@ namespace PatchUtil
                     else
                     {
                         logLine("Retrying...");
+                        // The resumed bytes are counted in m_startingBytes on the next pass
+                        m_receivedBytes = 0;
                         continue;
                     }
 
                     logLine(string.Format("Error downloading files - {0}", we.Message));
+                    stopDownloadTimer();
                     return "-1";
                 }
                 catch (Exception e)
                 {
+                    localFileStream.Close();
+                    stopDownloadTimer();
                     logLine("Caught an unexpected error: " + e.Message);
                     throw new Exception("Caught an exception in DownloadSingleFile()", e);
                 }

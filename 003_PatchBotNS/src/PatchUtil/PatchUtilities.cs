@@ -68,6 +68,9 @@ namespace PatchUtil
       if (s_PatchTarget.ToLower() == "tournament")
         return EPatchTarget.eTournament;
 
+      if (s_PatchTarget.ToLower() == "test")
+        return EPatchTarget.eTestStage;
+
       throw new Exception("Could not determine the target enum from the string: " + s_PatchTarget);
     }
 
@@ -128,6 +131,13 @@ namespace PatchUtil
       catch (Exception ex)
       {
         throw new Exception("Caught an exception while trying to find the install location subkey", ex);
+      }
+      finally
+      {
+        if (userPath != null)
+          userPath.Close();
+        if (machinePath != null)
+          machinePath.Close();
       }
 
       if (!Directory.Exists(gameDir))
@@ -448,6 +458,9 @@ namespace PatchUtil
           // Restoring the original attributes puts read-only back on the new copy.
           File.SetAttributes(destPath, originalAttrs);
         }
+        else {
+          throw;
+        }
       }
     }
 
@@ -487,6 +500,10 @@ namespace PatchUtil
           File.Move(sourcePath, destPath);
           // The moved file takes on the replaced file's attributes, including read-only.
           File.SetAttributes(destPath, originalAttrs);
+        }
+        else
+        {
+          throw;
         }
       }
     }
@@ -628,11 +645,9 @@ namespace PatchUtil
           {
             foundLine = true;
 
-            // A line like "sys_user_folder=" splits into one part and throws IndexOutOfRange at
-            // the next index.
             string[] userDirSplit = line.Split( new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-            // A value of two quote characters means empty and falls back to the default name.
-            if (userDirSplit[1] == "\"\"") // user str is empty
+            // A missing value, or one of only spaces and quotes, falls back to the default name.
+            if (userDirSplit.Length < 2 || userDirSplit[1].Trim().Replace("\"", "") == "") // user str is empty
             {
               userFolder = defaultPath;
               break;
@@ -696,9 +711,10 @@ namespace PatchUtil
         request.Method = "HEAD";
 
         var response = request.GetResponse() as HttpWebResponse;
+        HttpStatusCode statusCode = response.StatusCode;
         response.Close();
 
-        return (response.StatusCode == HttpStatusCode.OK);
+        return (statusCode == HttpStatusCode.OK);
       }
       catch
       {

@@ -72,12 +72,13 @@ namespace PatchUtil
         m_inboundPipeName = PipeName;
 
         // maxNumberOfServerInstances is 1, so a second PipeMessenger with the same inbound name
-        // fails here, and that failure is silently swallowed.
+        // fails here, and the caller is told.
         NamedPipeServerStream m_pipeStream = new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, /*in*/ 1024, /*out*/ 1024, m_ps);
         m_pipeStream.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallback), m_pipeStream);
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        throw new Exception("Pipe messenger could not listen on " + PipeName, ex);
       }
     }
 
@@ -91,29 +92,39 @@ namespace PatchUtil
       if (PipeMessage == null)
         throw new Exception("No callback registered!");
 
+      NamedPipeServerStream pipeStream = (NamedPipeServerStream) iar.AsyncState;
       try
       {
-        NamedPipeServerStream pipeStream = (NamedPipeServerStream) iar.AsyncState;
         // Get the pipe
         pipeStream.EndWaitForConnection(iar);
 
         // Read in the contents of the Pipe Stream
         byte[] buffer = new byte[1023];
 
-        // One Read of up to 1023 bytes; longer or split messages are truncated. The last byte
-        // stays zero so IndexOf('\0') below always finds an end.
+        // One Read of up to 1023 bytes; longer or split messages are truncated. A message that
+        // fills the buffer has no zero byte and ends at the buffer's end.
         pipeStream.Read(buffer, 0, 1023);
         var val = System.Text.Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+        int end = val.IndexOf('\0');
+        if (end < 0)
+          end = val.Length;
 
         // at least as this thing is implemented, it's one pipe message per connection - dispose of it
-        PipeMessageEventArgs message = new PipeMessageEventArgs(val.Substring(0, val.IndexOf('\0')));
+        PipeMessageEventArgs message = new PipeMessageEventArgs(val.Substring(0, end));
         // Handlers run on the pipe's pool thread, not the UI thread; if one throws, the catch
-        // swallows it and no new listener is started, ending reception.
+        // swallows it and the next message is still listened for below.
         PipeMessage(this, message); // event associated with the class!
-
+      }
+      catch (Exception)
+      {
+      }
+      finally
+      {
         pipeStream.Close();
-        pipeStream = null;
+      }
 
+      try
+      {
         // listen for the next message!
         pipeStream = new NamedPipeServerStream(m_inboundPipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, /*in*/ 1024, /*out*/ 1024, m_ps);
         pipeStream.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallback), pipeStream);
@@ -144,8 +155,14 @@ namespace PatchUtil
         // send the async packet
         cstream.BeginWrite(WriteBuffer, 0, WriteBuffer.Length, new AsyncCallback(AsyncSend), cstream);
 
-        // Packet has been sent!
-        cstream.WaitForPipeDrain();
+        // Packet has been sent! AsyncSend may have drained and closed the pipe already.
+        try
+        {
+          cstream.WaitForPipeDrain();
+        }
+        catch (ObjectDisposedException)
+        {
+        }
       }
       catch (Exception ex)
       {
