@@ -153,9 +153,10 @@ namespace NorsaRex
                 }
 
                 strVersion = (string)key.GetValue(versionSubKey);
+                key.Close();
 
                 // Get the Version.wxi that has the details on the version
-                const string versionLocation = "http://patcher.contoso.example/portal/Version.wxi";
+                const string versionLocation = "https://patcher.contoso.example/portal/Version.wxi";
                 var doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(versionLocation);
@@ -186,7 +187,7 @@ namespace NorsaRex
                                     UseShellExecute = true,
                                     CreateNoWindow = false,
                                     FileName = "msiexec.exe",
-                                    Arguments = " /package http://patcher.contoso.example/portal/NorsaRex_Installer.msi /passive UPDATING_AUTOMATICALLY=1"
+                                    Arguments = " /package https://patcher.contoso.example/portal/NorsaRex_Installer.msi /passive UPDATING_AUTOMATICALLY=1"
                                 }
                             }.Start();
 

@@ -60,7 +60,7 @@ namespace NorsaRex
                 }
                     
             }
-            menuItem_RunRepairTool.Icon = ShieldIcon;
+            menuItem_RunRepairTool.Icon = new System.Windows.Controls.Image { Source = ShieldIcon };
             // Must come after the loops, which would otherwise enable the header; it is a label,
             // never a command.
             menuItem_MainHeader.IsEnabled = false;

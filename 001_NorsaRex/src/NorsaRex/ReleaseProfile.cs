@@ -385,10 +385,10 @@ namespace NorsaRex
 
             try
             {
-                // A reply other than exactly "open" marks the release Unavailable but still counts
-                // it as available. Any failure to fetch, including a bad Uri or an error that
-                // .Result wraps in an AggregateException, marks it not available, and
-                // DetermineGameState then returns without touching GameState.
+                // A reply other than exactly "open" marks the release Unavailable and, like any
+                // failure to fetch, including a bad Uri or an error that .Result wraps in an
+                // AggregateException, leaves it not available, so DetermineGameState returns
+                // without touching GameState.
                 Uri theUri = new Uri(this.BaseRemotePath + "locked_status.txt");
                 string mystring = this.BaseRemotePath + "locked_status.txt";
                 using (HttpClient client = new HttpClient())
@@ -397,8 +397,10 @@ namespace NorsaRex
                     {
                         this.GameState = EGameState.EGameState_Unavailable;
                     }
-
-                    this.IsReleaseAvailable = true;
+                    else
+                    {
+                        this.IsReleaseAvailable = true;
+                    }
                 }
             }
             catch (Exception)
@@ -568,8 +570,8 @@ namespace NorsaRex
 
         public void DetermineGameState()
         {
-            // A release whose lock status could not be fetched keeps its current state and is not
-            // logged.
+            // A release that is locked, or whose lock status could not be fetched, keeps its current
+            // state and is not logged.
             if (!this.IsReleaseAvailable)
             {
                 return;

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -65,7 +66,8 @@ namespace PatchUtil {
             PipeOptions.Asynchronous, 1024, 1024, m_ps);
         // Wait for a connection
         pipeServer.BeginWaitForConnection(WaitForConnectionCallback, pipeServer);
-      } catch (Exception) {
+      } catch (Exception ex) {
+        throw new Exception("Pipe messenger could not listen on " + PipeName, ex);
       }
     }
 
@@ -74,34 +76,39 @@ namespace PatchUtil {
         throw new Exception("No callback registered!");
       }
 
+      NamedPipeServerStream pipeServer = (NamedPipeServerStream)iar.AsyncState;
       try {
-        NamedPipeServerStream pipeServer = (NamedPipeServerStream)iar.AsyncState;
-
         // Call EndWaitForConnection to complete the connection operation
         pipeServer.EndWaitForConnection(iar);
+        // The sender closes the pipe after its message, so reading to the end gets all of it.
+        MemoryStream messageBytes = new MemoryStream();
         byte[] readBuffer = new byte[1023];
-        pipeServer.Read(readBuffer, 0, 1023);
+        int read;
+        while ((read = pipeServer.Read(readBuffer, 0, readBuffer.Length)) > 0) {
+          messageBytes.Write(readBuffer, 0, read);
+        }
         // Find the start of any null padding and trim it off. 
         //  Note: Might be easier to use .Substring(0, Array.IndexOf(bytes, (byte)0)) on the bytes to get the string without the extra 0s
         //  but that removes UTF-8 Encoding.
-        string result = Encoding.UTF8.GetString(readBuffer, 0, readBuffer.Length);
+        string result = Encoding.UTF8.GetString(messageBytes.ToArray());
         int end = result.IndexOf('\0');
         if (end < 0) {
           end = result.Length;
         }
         PipeMessageEventArgs pme = new PipeMessageEventArgs(result.Substring(0, end));
         PipeMessage(this, pme);
-
+      } catch (Exception) {
+      } finally {
         pipeServer.Close();
-        pipeServer = null;
+      }
 
-        // Re-listen. 
+      try {
+        // Re-listen, also after a failed read or handler. 
         pipeServer = new NamedPipeServerStream(m_inboundPipeName,
             PipeDirection.In, 1, PipeTransmissionMode.Byte,
             PipeOptions.Asynchronous, 1024, 1024, m_ps);
         // Wait for a connection
         pipeServer.BeginWaitForConnection(WaitForConnectionCallback, pipeServer);
-
       } catch (Exception) {
       }
     }
@@ -113,7 +120,11 @@ namespace PatchUtil {
 
         byte[] writeBuffer = System.Text.Encoding.UTF8.GetBytes(SendStr);
         stream.BeginWrite(writeBuffer, 0, writeBuffer.Length, AsyncSend, stream);
-        stream.WaitForPipeDrain();
+        try {
+          stream.WaitForPipeDrain();
+        } catch (ObjectDisposedException) {
+          // AsyncSend has already drained and closed the pipe.
+        }
       } catch (Exception ex) {
         if (a_bSwallowException == false) {
           throw new Exception("Pipe messenger caught an exception in Send()", ex);

@@ -16,7 +16,7 @@ namespace NorsaRex.View
     /// </summary>
     public partial class PortalView : Window
     {
-        const string k_portalConfigUrl = "http://patcher.example/portal/portal_config.xml";
+        const string k_portalConfigUrl = "https://patcher.example/portal/portal_config.xml";
 
         /// <summary>
         /// The patch bot's pipe is there only once it has started, which for an elevated start
