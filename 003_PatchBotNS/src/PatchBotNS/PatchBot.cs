@@ -96,7 +96,7 @@ namespace PatchBotNS
             // Setup the base URL.
 
             XmlDocument configDoc = new XmlDocument();
-            configDoc.Load("http://patcher.example/portal/portal_config.xml");
+            configDoc.Load("https://patcher.example/portal/portal_config.xml");
             XmlNode ioNode = (configDoc.SelectSingleNode("portal")
                             as XmlNode).SelectSingleNode("releases")
                             .SelectSingleNode(PatchUtilities.getPatchTargetString(a_patchTarget))
@@ -178,9 +178,14 @@ namespace PatchBotNS
             try
             {
                 Log("startPatchProcess()");
-                while (!m_bReadyToGo)
+                while (!m_bReadyToGo && !m_bQuitPatchBot)
                 {
                     Thread.Sleep(1000);
+                }
+                if (m_bQuitPatchBot)
+                {
+                    m_resetEvent.Set();
+                    return;
                 }
                 SendMessage("HANDSHAKE_ACK", 1000);
 
@@ -207,7 +212,12 @@ namespace PatchBotNS
                     if (InstallingZTN)
                     {
                         CurrentOp = "Installing game";
-                        applyPatch();
+                        if (!applyPatch())
+                        {
+                            SendMessage("Closing", 1000);
+                            m_resetEvent.Set();
+                            return;
+                        }
                         m_patchesToApply.Clear();
                         determineBaseVersionNum();
                         checkServerPatchInventory();
@@ -240,6 +250,7 @@ namespace PatchBotNS
                             if (!applyPatch())
                             {
                                 bPatchesApplied = false;
+                                SendMessage("Closing", 1000);
                                 break;
                             }
                             determineBaseVersionNum();
@@ -325,8 +336,7 @@ namespace PatchBotNS
                     string patchNum = patchName.Replace("FrontendPatch_", "");
                     m_iIncomingPatchNum = Convert.ToInt32(patchNum);
                 }
-                fetchPatchFilesZip();
-                if (m_bQuitPatchBot)
+                if (!fetchPatchFilesZip() || m_bQuitPatchBot)
                 {
                     return false;
                 }
@@ -348,8 +358,10 @@ namespace PatchBotNS
                 }
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log("Caught an exception while applying the patch: " + ex.Explode());
+                SendMessage("Exception|" + ex.Message, 1000);
                 return false;
             }
         }
@@ -379,7 +391,7 @@ namespace PatchBotNS
                             {
                                 try
                                 {
-                                    bool bForceNullProxy = Convert.ToBoolean(splitVal);
+                                    bool bForceNullProxy = (splitVal == "0" || splitVal == "1") ? (splitVal == "1") : Convert.ToBoolean(splitVal);
                                     Log("Setting null proxy to " + bForceNullProxy);
                                     m_downloader.ForceNullProxy = bForceNullProxy;
                                 }
@@ -450,6 +462,7 @@ namespace PatchBotNS
                         stdErr = patchProc.StandardError.ReadToEnd();
                     }
                     int nPatchResult = patchProc.ExitCode;
+                    patchProc.Close();
                     if (nPatchResult != 0)
                     {
                         Log(string.Format("Error applying patch file to '{0}' - nPatchResult: {1}", a_baseFilePath, nPatchResult));
@@ -1268,6 +1281,7 @@ namespace PatchBotNS
 
                     throw new InsufficialDiskSpaceException("Insufficient disk space on " + pathRoot, ex);
                 }
+                throw new Exception("Caught an exception in extractPatchZip()", ex);
             }
 
             CurrentOp = "";
@@ -1504,7 +1518,9 @@ namespace PatchBotNS
                         pfp.PatchOp = manifestOp.PatchOp;
                         if (manifestOp.IsFile)
                         {
-                            string MD5Source = stripPatchFileExt(pfp.PatchFileName) + PatchBot.HashFileExt;
+                            // The hash file sits beside the patch file's name without its extension,
+                            // which a file that exists as presented never had.
+                            string MD5Source = PatchFilesDir + manifestOp.RelativePath + PatchBot.HashFileExt;
                             if (!File.Exists(MD5Source))
                             {
                                 m_mismatchedFiles.Add(pfp.RelativePath);
@@ -1636,6 +1652,7 @@ namespace PatchBotNS
                     }
                     catch (Exception e)
                     {
+                        m_mismatchedFiles.Add(patchRelativePath);
                         throw new MismatchedFileException("Caught an exception while trying to calculate file hash.  Assuming the worst and adding the file to the mismatch list.", e);
                     }
                     if (a_pfp.ExpectedSourceMD5 != currentSourceHash)
@@ -1660,6 +1677,10 @@ namespace PatchBotNS
                             if (ex.Message == "Cannot patch this file.  Adding it to the mismatch list.")
                             {
                                 m_mismatchedFiles.Add(patchRelativePath);
+                            }
+                            else
+                            {
+                                throw;
                             }
                         }
                         break;
