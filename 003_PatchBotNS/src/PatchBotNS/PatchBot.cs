@@ -97,11 +97,10 @@ namespace PatchBotNS
 
             XmlDocument configDoc = new XmlDocument();
             configDoc.Load("https://patcher.example/portal/portal_config.xml");
-            XmlNode ioNode = (configDoc.SelectSingleNode("portal")
-                            as XmlNode).SelectSingleNode("releases")
+            XmlNode baseRemotePathNode = configDoc.SelectSingleNode("portal").SelectSingleNode("releases")
                             .SelectSingleNode(PatchUtilities.getPatchTargetString(a_patchTarget))
                             .SelectSingleNode("baseremotepath");
-            BaseURL = ioNode.Attributes["location"].Value;
+            BaseURL = baseRemotePathNode.Attributes["location"].Value;
 
             // Set up the base currs
             SaveDir = PatchUtilities.GetSaveDir(BaseGameDir, a_patchTarget) + "Patcher\\";
@@ -123,10 +122,10 @@ namespace PatchBotNS
             string message = e.Message;
             Console.WriteLine(message);
             Log(message);
-            string trimpedString = message.Trim();
+            string trimmedMessage = message.Trim();
             try
             {
-                if (trimpedString == "QUIT")
+                if (trimmedMessage == "QUIT")
                 {
                     Console.WriteLine("Got quit command, closing down.");
                     m_bQuitPatchBot = true;
@@ -136,15 +135,15 @@ namespace PatchBotNS
                     }
                     Log("Got quit command, closing down.");
                 }
-                else if (trimpedString == "PATCHER HANDSHAKE")
+                else if (trimmedMessage == "PATCHER HANDSHAKE")
                 {
                     Log("Got handshake, starting patch.");
                     Console.WriteLine("Got handshake, starting patch.");
                     m_bReadyToGo = true;
                 }
-                else if (trimpedString.StartsWith("PATCH_TARGET:"))
+                else if (trimmedMessage.StartsWith("PATCH_TARGET:"))
                 {
-                    string targetString = trimpedString.Replace("PATCH_TARGET:", "");
+                    string targetString = trimmedMessage.Replace("PATCH_TARGET:", "");
                     try
                     {
                         EPatchTarget target = (EPatchTarget)Enum.Parse(typeof(EPatchTarget), targetString);
@@ -384,10 +383,10 @@ namespace PatchBotNS
                         string[] splits = line.Split('=');
                         if (splits.Length == 2)
                         {
-                            string str0 = splits[0].ToLower();
+                            string settingName = splits[0].ToLower();
                             string splitVal = splits[1];
                             // first string is a name, second is the value.
-                            if (str0 == "skipproxy")
+                            if (settingName == "skipproxy")
                             {
                                 try
                                 {
@@ -400,7 +399,7 @@ namespace PatchBotNS
                                     Log("Config file has an invalid null proxy value: " + splitVal);
                                 }
                             }
-                            else if (str0 == "buffersize")
+                            else if (settingName == "buffersize")
                             {
                                 try
                                 {
@@ -413,7 +412,7 @@ namespace PatchBotNS
                                     Log("Config file specified an invalid buffer size: " + splitVal);
                                 }
                             }
-                            else if (str0 == "patchfilecache" || str0 == "patchcachedir")
+                            else if (settingName == "patchfilecache" || settingName == "patchcachedir")
                             {
                                 PatchFileCache = splitVal;
                             }
@@ -468,8 +467,8 @@ namespace PatchBotNS
                         Log(string.Format("Error applying patch file to '{0}' - nPatchResult: {1}", a_baseFilePath, nPatchResult));
                         string baseRoot = Path.GetPathRoot(a_patchFilePath);
                         DriveInfo baseDi = new DriveInfo(baseRoot);
-                        FileInfo fi2 = new FileInfo(a_baseFilePath);
-                        if (baseDi != null && baseDi.AvailableFreeSpace < fi2.Length)
+                        FileInfo baseFileInfo = new FileInfo(a_baseFilePath);
+                        if (baseDi != null && baseDi.AvailableFreeSpace < baseFileInfo.Length)
                         {
                             throw new InsufficialDiskSpaceException("Insufficient free space on drive " + baseRoot);
                         }
@@ -880,8 +879,8 @@ namespace PatchBotNS
         {
             Log("Checking patch inventory.");
             // Do	you have the latest anglepatch?
-            bool bTryCheckForInvenotry = true;
-            while (bTryCheckForInvenotry)
+            bool bTryCheckForInventory = true;
+            while (bTryCheckForInventory)
             {
                 try
                 {
@@ -891,14 +890,14 @@ namespace PatchBotNS
                         MessageBox.Show("The servers are currently undergoing maintenance.  Please try again later.", "Unavailable");
                         return false;
                     }
-                    bTryCheckForInvenotry = false;
+                    bTryCheckForInventory = false;
                 }
                 catch (WebException ex)
                 {
                     Log("Caught exception in checkServerPatchInventory(): " + ex.Message);
                     if (MessageBox.Show("There was an error while connecting:\n\n" + ex.Message + "\n\nWould you like to retry?", "Connection Error", MessageBoxButton.YesNo) == MessageBoxResult.No)
                     {
-                        bTryCheckForInvenotry = false;
+                        bTryCheckForInventory = false;
                         throw new Exception("Error checking for maintenance.", ex);
                     }
                     else
@@ -912,10 +911,10 @@ namespace PatchBotNS
 
 
             Log("Fetching patch inventory data..");
-            bTryCheckForInvenotry = true;
+            bTryCheckForInventory = true;
 
             m_patchesToApply.Clear();
-            while (bTryCheckForInvenotry)
+            while (bTryCheckForInventory)
             {
                 try
                 {
@@ -997,7 +996,7 @@ namespace PatchBotNS
                     Log("Caught exception in checkServerPatchInventory(): " + ex.Message);
                     if (MessageBox.Show("There was an error while connecting:\n\n" + ex.Message + "\n\nWould you like to retry?", "Connection Error", MessageBoxButton.YesNo) == MessageBoxResult.No)
                     {
-                        bTryCheckForInvenotry = false;
+                        bTryCheckForInventory = false;
                         throw new Exception("Error checking for inventory.", ex);
                     }
                     else
@@ -1156,7 +1155,7 @@ namespace PatchBotNS
             string patchZipFile = string.Format("{0}.zip", m_patchesToApply[CurrentPatchIndex]);
             // download patch file(s) and unzip them to directory
             Log("Fetching update from server...");
-            Uri _uri = new Uri(BaseURL + @"frontend/" + patchZipFile);
+            Uri patchZipUri = new Uri(BaseURL + @"frontend/" + patchZipFile);
             PatchZipPath = RootTempFolder + patchZipFile;
             m_timeAtLastDownloadUpdate = DateTime.Now;
             m_mbReceivedAtLastUpdate = 0.0;
@@ -1182,7 +1181,7 @@ namespace PatchBotNS
                 }
 
                 // Download the zip.
-                MD5Hash = downloadSingleFile(PatchZipPath, _uri.ToString(), false);
+                MD5Hash = downloadSingleFile(PatchZipPath, patchZipUri.ToString(), false);
 
                 // -1 is returned if we couldn't connect.
                 if (MD5Hash == "-1" || MD5Hash == "StopDownload")
@@ -1299,7 +1298,7 @@ namespace PatchBotNS
 
             int alreadyExtracted = a_eventArgs.EntriesExtracted;
             int size = a_eventArgs.EntriesTotal;
-            float extractpctdone = (float)alreadyExtracted / (float)size;
+            float extractpctdone = (float)alreadyExtracted / size;
 
             if (extractpctdone > 0.0f)
             {
@@ -1371,7 +1370,7 @@ namespace PatchBotNS
                 string versionXmlPath = BaseGameDir + "version.xml";
                 XmlDocument doc = new XmlDocument();
                 doc.Load(versionXmlPath);
-                XmlNode n = (doc.SelectSingleNode("versioninfo") as XmlNode).SelectSingleNode("game");
+                XmlNode n = doc.SelectSingleNode("versioninfo").SelectSingleNode("game");
                 n.Attributes["patchNum"].Value = a_iPatchNum.ToString();
                 doc.Save(versionXmlPath);
             }
@@ -1388,7 +1387,7 @@ namespace PatchBotNS
                 string versionXmlPath = BaseGameDir + "version.xml";
                 XmlDocument doc = new XmlDocument();
                 doc.Load(versionXmlPath);
-                XmlNode n = (doc.SelectSingleNode("versioninfo") as XmlNode).SelectSingleNode("game");
+                XmlNode n = doc.SelectSingleNode("versioninfo").SelectSingleNode("game");
                 return Convert.ToBoolean(n.Attributes["validation_required"].Value);
             }
             catch (Exception ex)
@@ -1406,7 +1405,7 @@ namespace PatchBotNS
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.Load(versionXmlPath);
-                    XmlNode n = (doc.SelectSingleNode("versioninfo") as XmlNode).SelectSingleNode("game");
+                    XmlNode n = doc.SelectSingleNode("versioninfo").SelectSingleNode("game");
                     n.Attributes["validation_required"].Value = a_bValidationRequired.ToString();
                     doc.Save(versionXmlPath);
                 }
@@ -1456,7 +1455,7 @@ namespace PatchBotNS
                 }
             }
 
-            m_perFileProgressContrib = (PatchBot.k_createPatchedProgressContrib / ((float)m_numPatchFiles));
+            m_perFileProgressContrib = PatchBot.k_createPatchedProgressContrib / m_numPatchFiles;
             Log("Starting to process patch file list.");
             foreach (PatchFilePair pfp in m_patchFileList)
             {
@@ -1510,7 +1509,6 @@ namespace PatchBotNS
                         if (manifestOp.IsFile && !File.Exists(pfp.PatchFileName))
                         {
                             pfp.PatchFileName += PatchExtensionOps[manifestOp.PatchOp];
-                            bool exists = File.Exists(pfp.PatchFileName);
                         }
                         pfp.PatchedFileName = PatchedFilesDir + manifestOp.RelativePath;
                         pfp.RelativePath = manifestOp.RelativePath;
@@ -1541,8 +1539,8 @@ namespace PatchBotNS
         {
             XmlDocument xd = new XmlDocument();
             xd.Load(a_manifestPath);
-            XmlNodeList xmlpfps = (xd.SelectSingleNode("Manifest") as XmlNode).SelectNodes("Entry");
-            foreach (XmlNode pfp in xmlpfps)
+            XmlNodeList entryNodes = xd.SelectSingleNode("Manifest").SelectNodes("Entry");
+            foreach (XmlNode pfp in entryNodes)
             {
                 EPatchOp eop = PatchOperation.PatchOpFromString(pfp.Attributes["PatchOp"].Value);
                 if (eop != EPatchOp.ePatchOp_None)
@@ -1560,7 +1558,6 @@ namespace PatchBotNS
                     PatchFilePair newPfp = new PatchFilePair();
                     newPfp.OriginalFileName = BaseGameDir + relativePath;
                     newPfp.PatchFileName = PatchFilesDir + relativePath + ".delta";
-                    bool exists = File.Exists(newPfp.PatchFileName);
                     newPfp.PatchedFileName = PatchedFilesDir + relativePath;
                     newPfp.TemporaryFileName = BaseGameDir + relativePath + "__new";
                     newPfp.PatchOp = eop;
@@ -1693,11 +1690,11 @@ namespace PatchBotNS
                             {
                                 PatchUtilities.SafeCopyFile(patchFilePath, a_pfp.PatchedFileName);
                             }
-                            catch (Exception cabcpe)
+                            catch (Exception copyEx)
                             {
                                 Log("Caught exception while copying new file " + patchRelativePath);
-                                Log("Exception: " + cabcpe.Message);
-                                throw new Exception("Caught an exception in performPatchOp()", cabcpe);
+                                Log("Exception: " + copyEx.Message);
+                                throw new Exception("Caught an exception in performPatchOp()", copyEx);
                             }
                         }
                         break;
@@ -1726,7 +1723,7 @@ namespace PatchBotNS
             m_numPatchFiles = m_patchFileList.Count;
             if (m_numPatchFiles > 0)
             {
-                m_perFileProgressContrib = (PatchBot.k_applyPatchedProgressContrib / ((float)m_numPatchFiles));
+                m_perFileProgressContrib = PatchBot.k_applyPatchedProgressContrib / m_numPatchFiles;
             }
             else
             {
@@ -1978,28 +1975,28 @@ namespace PatchBotNS
                             CurrentOp = "Repairing";
                             Log("Hash mismatch(es) found.  Repairing install base...");
                             int i = 1;
-                            foreach (string str in m_mismatchedFiles)
+                            foreach (string mismatchedFile in m_mismatchedFiles)
                             {
                                 if (m_bQuitPatchBot)
                                 {
                                     throw new Exception("Quitting");
                                 }
-                                CurrentOp = "Repairing - Downloading " + str + " - File " + i.ToString() + " of " + m_mismatchedFiles.Count.ToString();
-                                string patchStr = str.Replace("\\", "/");
-                                Log("Downloading fresh file: " + str);
-                                downloadSingleFile(mismatchDir + str, remoteURI + patchStr, true);
+                                CurrentOp = "Repairing - Downloading " + mismatchedFile + " - File " + i.ToString() + " of " + m_mismatchedFiles.Count.ToString();
+                                string patchStr = mismatchedFile.Replace("\\", "/");
+                                Log("Downloading fresh file: " + mismatchedFile);
+                                downloadSingleFile(mismatchDir + mismatchedFile, remoteURI + patchStr, true);
                                 i++;
                             }
                             if (m_bQuitPatchBot)
                             {
                                 throw new Exception("Quitting");
                             }
-                            foreach (string str1 in m_mismatchedFiles)
+                            foreach (string mismatchedFile in m_mismatchedFiles)
                             {
                                 try
                                 {
                                     CurrentOp = "Finishing Repairs";
-                                    PatchUtilities.SafeCopyFile(mismatchDir + str1, BaseGameDir + str1);
+                                    PatchUtilities.SafeCopyFile(mismatchDir + mismatchedFile, BaseGameDir + mismatchedFile);
                                 }
                                 catch (Exception ex)
                                 {
@@ -2011,9 +2008,9 @@ namespace PatchBotNS
                         else
                         {
                             Log("Found mismatched files:");
-                            foreach (string str2 in m_mismatchedFiles)
+                            foreach (string mismatchedFile in m_mismatchedFiles)
                             {
-                                Log(str2);
+                                Log(mismatchedFile);
                             }
                         }
                     }
@@ -2040,11 +2037,11 @@ namespace PatchBotNS
             }
 
             byte[] content = client.DownloadData(validateUrl);
-            string str1 = System.Text.Encoding.Default.GetString(content);
-            List<string> localList = new List<string>();
-            List<string> device_folders = new List<string>();
-            localList.Clear();
-            string[] lines = str1.Split(new char[2] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+            string md5ListText = System.Text.Encoding.Default.GetString(content);
+            List<string> remoteList = new List<string>();
+            List<string> listedPaths = new List<string>();
+            remoteList.Clear();
+            string[] lines = md5ListText.Split(new char[2] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string line in lines)
             {
                 // We're not interested in repairing the bootstrap!
@@ -2052,29 +2049,29 @@ namespace PatchBotNS
                 {
                     continue;
                 }
-                localList.Add(line);
-                string str2 = line.Substring(0, line.IndexOf('|'));
+                remoteList.Add(line);
+                string listedPath = line.Substring(0, line.IndexOf('|'));
 
-                if (!device_folders.Contains(str2))
+                if (!listedPaths.Contains(listedPath))
                 {
-                    device_folders.Add(str2.ToLower());
+                    listedPaths.Add(listedPath.ToLower());
                 }
             }
             PatchProgressPct = 0.0f;
             if (Directory.Exists(BaseGameDir))
             {
-                float supercount = 0;
+                float scannedCount = 0;
                 DirectoryInfo di = new DirectoryInfo(BaseGameDir);
-                FileInfo[] array = di.GetFiles("*", SearchOption.AllDirectories);
-                float count = (float)array.Length;
-                foreach (FileInfo fi in array)
+                FileInfo[] allFiles = di.GetFiles("*", SearchOption.AllDirectories);
+                float count = allFiles.Length;
+                foreach (FileInfo fi in allFiles)
                 {
                     if (m_patchTarget == EPatchTarget.eStage && fi.Name.ToLower().Contains("system.cfg"))
                     {
                         continue;
                     }
-                    supercount++;
-                    PatchProgressPct = (supercount / count) * 100.0f;
+                    scannedCount++;
+                    PatchProgressPct = (scannedCount / count) * 100.0f;
                     if (m_bQuitPatchBot)
                     {
                         throw new Exception("Quitting");
@@ -2084,12 +2081,12 @@ namespace PatchBotNS
                     {
                         continue;
                     }
-                    if (device_folders.Contains(md5FileName))
+                    if (listedPaths.Contains(md5FileName))
                     {
                         string hash = PatchUtilities.CreateMD5Hash(fi.FullName);
-                        string mdme = md5FileName + "|-|" + hash;
-                        // Add this version only if we're in device folders.
-                        validationFileList.Add(mdme.ToLower());
+                        string hashEntry = md5FileName + "|-|" + hash;
+                        // Add this entry only for files that the MD5 list names.
+                        validationFileList.Add(hashEntry.ToLower());
                     }
                 }
             }
@@ -2097,7 +2094,7 @@ namespace PatchBotNS
             // Collect the entries whose local hash doesn't match.
             int mismatchCount = 0;
             List<string> removedValues = new List<string>();
-            foreach (string md5FileName in localList)
+            foreach (string md5FileName in remoteList)
             {
                 if (md5FileName == "")
                 {
