@@ -390,10 +390,10 @@ namespace NorsaRex
                 // AggregateException, leaves it not available, so DetermineGameState returns
                 // without touching GameState.
                 Uri theUri = new Uri(this.BaseRemotePath + "locked_status.txt");
-                string mystring = this.BaseRemotePath + "locked_status.txt";
+                string lockStatusUrl = this.BaseRemotePath + "locked_status.txt";
                 using (HttpClient client = new HttpClient())
                 {
-                    if (client.GetStringAsync(mystring).Result != "open")
+                    if (client.GetStringAsync(lockStatusUrl).Result != "open")
                     {
                         this.GameState = EGameState.EGameState_Unavailable;
                     }
@@ -617,18 +617,18 @@ namespace NorsaRex
                         //fail silently
                     }
                                         
-                    var remoteVersionFromDll = PatchUtilities.GetLocalVersionFromDll(gameDirPath);
+                    var localVersionFromDll = PatchUtilities.GetLocalVersionFromDll(gameDirPath);
                     // Whenever the dll and xml versions differ, the dll version is taken. A value
                     // of -1 means the xml read failed, which is then treated the same way.
-                    if (remoteVersionFromDll != localVersion)
+                    if (localVersionFromDll != localVersion)
                     {
                         if (localVersion == -1)  // xml is missing
                         {
-                            localVersion = remoteVersionFromDll;
+                            localVersion = localVersionFromDll;
                         }
                         else // follow dll version
                         {
-                            localVersion = remoteVersionFromDll;
+                            localVersion = localVersionFromDll;
                         }
                     }
 

@@ -274,13 +274,12 @@ namespace NewRepairTool
         /// </summary>
         public void LoadOptions(string optionsPath)
         {
-            int num = (System.IO.File.Exists(optionsPath) ? 1 : 0);
-            if (num == 0)
+            if (!System.IO.File.Exists(optionsPath))
                 return;
-            foreach (string sRFSSettings in System.IO.File.ReadAllLines(optionsPath))
+            foreach (string optionLine in System.IO.File.ReadAllLines(optionsPath))
             {
                 // A value that itself holds '=' gives more than two parts, so the line is skipped.
-                string[] split = sRFSSettings.Split('=');
+                string[] split = optionLine.Split('=');
                 if (split.Length == 2)
                 {
                     // Convert.ToBoolean accepts only "True" or "False", in any case. Anything else

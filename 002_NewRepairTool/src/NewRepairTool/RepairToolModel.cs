@@ -746,10 +746,10 @@ namespace NewRepairTool
 							PatchUtil.PatchUtilities.SafeDeleteFile(a_thisInfo.FullPath);
 							File.Move(downloadDest, a_thisInfo.FullPath);
 						}
-						catch (System.Exception e2)
+						catch (System.Exception ex)
 						{
-							MessageBox.Show(e2.Message);
-							throw e2;
+							MessageBox.Show(ex.Message);
+							throw ex;
 						}
 					}
 				}
@@ -779,9 +779,9 @@ namespace NewRepairTool
 					subDir = Directory.GetParent(subDir).FullName;
 				}
 			}
-			catch (System.Exception e2)
+			catch (System.Exception ex)
 			{
-				string strExceptionMsg = "Caught an exception while removing unneeded file " + thisInfo.FullPath + System.Environment.NewLine + "   " + e2.Message;
+				string strExceptionMsg = "Caught an exception while removing unneeded file " + thisInfo.FullPath + System.Environment.NewLine + "   " + ex.Message;
 				log(strExceptionMsg);
 			}
 		}
@@ -799,9 +799,9 @@ namespace NewRepairTool
 
 				log(" -Cleaned!" + System.Environment.NewLine);
 			}
-			catch (Exception e2)
+			catch (Exception ex)
 			{
-				string strExceptionMsg = "Caught an exception while cleaning FE textures!" + System.Environment.NewLine + "   " + e2.Message;
+				string strExceptionMsg = "Caught an exception while cleaning FE textures!" + System.Environment.NewLine + "   " + ex.Message;
 				log(strExceptionMsg);
 			}
 		}
@@ -818,9 +818,9 @@ namespace NewRepairTool
 
 				log(" -Cleaned!" + System.Environment.NewLine);
 			}
-			catch (Exception e2)
+			catch (Exception ex)
 			{
-				string strExceptionMsg = "Caught an exception while cleaning game.cfg!" + System.Environment.NewLine + "   " + e2.Message;
+				string strExceptionMsg = "Caught an exception while cleaning game.cfg!" + System.Environment.NewLine + "   " + ex.Message;
 				log(strExceptionMsg);
 			}
 		}
@@ -837,9 +837,9 @@ namespace NewRepairTool
 
 				log(" -Cleaned!" + System.Environment.NewLine);
 			}
-			catch (Exception e2)
+			catch (Exception ex)
 			{
-				string strExceptionMsg = "Caught an exception while cleaning the shader cache!" + System.Environment.NewLine + "   " + e2.Message;
+				string strExceptionMsg = "Caught an exception while cleaning the shader cache!" + System.Environment.NewLine + "   " + ex.Message;
 				log(strExceptionMsg);
 			}
 		}
@@ -856,9 +856,9 @@ namespace NewRepairTool
 
 				log(" -Cleaned!" + System.Environment.NewLine);
 			}
-			catch (Exception e2)
+			catch (Exception ex)
 			{
-				string strExceptionMsg = "Caught an exception while cleaning profiles!" + System.Environment.NewLine + "   " + e2.Message;
+				string strExceptionMsg = "Caught an exception while cleaning profiles!" + System.Environment.NewLine + "   " + ex.Message;
 				log(strExceptionMsg);
 			}
 		}

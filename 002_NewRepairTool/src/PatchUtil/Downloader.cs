@@ -141,7 +141,7 @@ namespace PatchUtil
             
             if (m_receivedBytes > 0 && totalToDownload > 0)
             {
-                float fPercentDownloaded = (float)m_receivedBytes / (float)totalToDownload;
+                float fPercentDownloaded = (float)m_receivedBytes / totalToDownload;
 
                 TimeSpan s = DateTime.Now - m_DownloadStartTime;
                 double timeLeftSeconds = s.TotalSeconds / fPercentDownloaded - s.TotalSeconds;
@@ -154,18 +154,18 @@ namespace PatchUtil
                 else
                     sRemainingEstimatedTime = remainingEstimatedTime.Minutes.ToString("D2") + ":" + remainingEstimatedTime.Seconds.ToString("D2");
 
-                updateProgress((float)(m_receivedBytes + m_startingBytes), (float)m_totalBytes, m_bForRepair, sRemainingEstimatedTime);
+                updateProgress(m_receivedBytes + m_startingBytes, m_totalBytes, m_bForRepair, sRemainingEstimatedTime);
                 return;
             }
 
             // If we don't return, that means the m_receivedBytes is 0so we just assume that we haven't beat the starting point yet
-            updateProgress((float)(m_receivedBytes + m_startingBytes), (float)m_totalBytes, m_bForRepair, "--:--");
+            updateProgress(m_receivedBytes + m_startingBytes, m_totalBytes, m_bForRepair, "--:--");
         }
 
         /// Gets the ETag from the file at a certain URL
         public string GetRemoteMD5Hash(string a_downloadUrl)
         {
-            string newpchversion = "-1";
+            string md5Hash = "-1";
             HttpRequestCachePolicy noCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             // This sets the process-wide default for every HttpWebRequest, not just this one.
             HttpWebRequest.DefaultCachePolicy = noCachePolicy;     // create a new web request (this is the object that will actually perform the download
@@ -173,8 +173,7 @@ namespace PatchUtil
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(a_downloadUrl);
             request.CachePolicy = noCachePolicy;
             request.KeepAlive = false;
-            HttpRequestCachePolicy request1 = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
-            request.CachePolicy = request1;
+            request.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             bool hasMd5 = false;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) // try to connect ;
             {
@@ -187,7 +186,7 @@ namespace PatchUtil
                         // of "\"abc:1\"" gives "abc". One without a ':', such as "\"abc\"", gives
                         // the tag without its quotes.
                         int colon = response.Headers[i].IndexOf(':');
-                        newpchversion = (colon > 0) ? response.Headers[i].Substring(1, colon - 1) : response.Headers[i].Trim('"');
+                        md5Hash = (colon > 0) ? response.Headers[i].Substring(1, colon - 1) : response.Headers[i].Trim('"');
                         hasMd5 = true;
                         break;
                     }
@@ -196,8 +195,8 @@ namespace PatchUtil
             
             // Callers get "No MD5 tag", not "-1", when the server sends no ETag.
             if(!hasMd5)
-                newpchversion = "No MD5 tag";
-            return newpchversion;
+                md5Hash = "No MD5 tag";
+            return md5Hash;
         }
         
         /// <summary>
@@ -222,7 +221,7 @@ namespace PatchUtil
             long totalBytesReceived = 0;
 
             //reset the md5 number
-            string newpchversion = "-1";
+            string md5Hash = "-1";
 
             m_bForRepair = bForRepair;
 
@@ -271,7 +270,7 @@ namespace PatchUtil
                         if (response.Headers.Keys[j] == "ETag")
                         {
                             int colon = response.Headers[j].IndexOf(':');
-                            newpchversion = (colon > 0) ? response.Headers[j].Substring(1, colon - 1) : response.Headers[j].Trim('"');
+                            md5Hash = (colon > 0) ? response.Headers[j].Substring(1, colon - 1) : response.Headers[j].Trim('"');
                             hasMd5 = true;
                             break;
                         }
@@ -279,7 +278,7 @@ namespace PatchUtil
                 }
 
                 if (!hasMd5)
-                    newpchversion = "No MD5 tag";
+                    md5Hash = "No MD5 tag";
                 
                 // check for a file that's been whole-downloaded, but not renamed
                 // This is possible if a download was cancelled right at the last second, or another edge case
@@ -288,7 +287,7 @@ namespace PatchUtil
                 // partial from another server version isn't appended to; without an ETag all
                 // versions share "game.pak.temp".
                 if (hasMd5)
-                    orphanFilePath = orphanFilePath + "." + newpchversion;
+                    orphanFilePath = orphanFilePath + "." + md5Hash;
                 else
                     orphanFilePath += ".temp";
 
@@ -311,7 +310,7 @@ namespace PatchUtil
                         {
                             logLine("Found a file of the exact same size, so skipping the download.");
                             updateProgressComplete();
-                            return newpchversion;
+                            return md5Hash;
                         }
                         else
                         {
@@ -505,7 +504,7 @@ namespace PatchUtil
             {
                 // Tell the EXE that we just completed the download and move whatever the temporary name of the file to its proper name
                 File.Move(orphanFilePath, a_downloadTarget);
-                return newpchversion;
+                return md5Hash;
             }
             else
                 return "StopDownload";

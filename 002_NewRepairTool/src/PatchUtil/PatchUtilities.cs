@@ -87,39 +87,39 @@ namespace PatchUtil
         /// Case-insensitive match. "pts" is accepted as an alias for PublicTest. An unknown string
         /// throws, and so does a null argument, from ToLower.
         /// </summary>
-        public static EPatchTarget GetPatchTargetFromString( String s_PatchTarget )
+        public static EPatchTarget GetPatchTargetFromString( String a_patchTarget )
         {
-            if ( s_PatchTarget.ToLower() == "dev" )
+            if ( a_patchTarget.ToLower() == "dev" )
             {
                 return EPatchTarget.eDevStage;
             }
-            else if ( s_PatchTarget.ToLower() == "production" )
+            else if ( a_patchTarget.ToLower() == "production" )
             {
                 return EPatchTarget.eProduction;
             }
-            else if ( s_PatchTarget.ToLower() == "stage" )
+            else if ( a_patchTarget.ToLower() == "stage" )
             {
                 return EPatchTarget.eStage;
             }
-            else if ( s_PatchTarget.ToLower() == "stable" )
+            else if ( a_patchTarget.ToLower() == "stable" )
             {
                 return EPatchTarget.eStable;
             }
-            else if ( s_PatchTarget.ToLower() == "publictest" || s_PatchTarget.ToLower() == "pts" )
+            else if ( a_patchTarget.ToLower() == "publictest" || a_patchTarget.ToLower() == "pts" )
             {
                 return EPatchTarget.ePublicTest;
             }
-            else if ( s_PatchTarget.ToLower() == "tournament" )
+            else if ( a_patchTarget.ToLower() == "tournament" )
             {
                 return EPatchTarget.eTournament;
             }
-            else if ( s_PatchTarget.ToLower() == "test" )
+            else if ( a_patchTarget.ToLower() == "test" )
             {
                 return EPatchTarget.eTestStage;
             }
             else
             {
-                throw new Exception( "Could not determine the target enum from the string: " + s_PatchTarget );
+                throw new Exception( "Could not determine the target enum from the string: " + a_patchTarget );
             }
         }
 
@@ -359,8 +359,7 @@ namespace PatchUtil
 
         public static string GetDefaultTempDirectory( EPatchTarget a_patchTarget )
         {
-            string acutalDefault = new DirectoryInfo( GetBaseGameDir( a_patchTarget ) + @"\JALTEVOUpdate" ).FullName;
-            return acutalDefault;
+            return new DirectoryInfo( GetBaseGameDir( a_patchTarget ) + @"\JALTEVOUpdate" ).FullName;
         }
 
         /// <summary>

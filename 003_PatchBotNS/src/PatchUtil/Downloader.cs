@@ -117,7 +117,7 @@ namespace PatchUtil
             long fileSize = m_totalBytes - m_startingBytes;
             if (m_receivedBytes > 0 && fileSize > 0)
             {
-                float percentComplete = (float)m_receivedBytes / (float)(fileSize);
+                float percentComplete = (float)m_receivedBytes / fileSize;
 
                 TimeSpan span = DateTime.Now - m_DownloadStartTime;
                 double totalElapsedSeconds = span.TotalSeconds;
@@ -134,11 +134,11 @@ namespace PatchUtil
                 {
                     remainTimeString = remainTime.Minutes.ToString("D2") + ":" + remainTime.Seconds.ToString("D2");
                 }
-                updateProgress((float)(m_receivedBytes + m_startingBytes), (float)(m_totalBytes), m_bForRepair, remainTimeString);
+                updateProgress(m_receivedBytes + m_startingBytes, m_totalBytes, m_bForRepair, remainTimeString);
             }
             else
             {
-                updateProgress((float)(m_receivedBytes + m_startingBytes), (float)(m_totalBytes), m_bForRepair, "--:--");
+                updateProgress(m_receivedBytes + m_startingBytes, m_totalBytes, m_bForRepair, "--:--");
             }
         }
 
@@ -152,8 +152,7 @@ namespace PatchUtil
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(a_downloadUrl);
             request.CachePolicy = noCachePolicy;
             request.KeepAlive = false;
-            HttpRequestCachePolicy noCachePolicy2 = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
-            request.CachePolicy = noCachePolicy2;
+            request.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
 
             bool bHasMD5Tag = false;
 
@@ -294,10 +293,10 @@ namespace PatchUtil
                     // Open the local file
                     localFileStream = new FileStream(downloadFileName, FileMode.OpenOrCreate);
                 }
-                catch (Exception ez)
+                catch (Exception ex)
                 {
-                    logLine("Caught exception: " + ez.Message);
-                    throw new Exception("Caught an exception in DownloadSingleFile()", ez);
+                    logLine("Caught exception: " + ex.Message);
+                    throw new Exception("Caught an exception in DownloadSingleFile()", ex);
                 }
 
                 // Recreate the web request

@@ -48,30 +48,30 @@ namespace PatchUtil
     }
 
     //-----------------------------------------------------------------------------------------------------------
-    public static EPatchTarget GetPatchTargetFromString(string s_PatchTarget)
+    public static EPatchTarget GetPatchTargetFromString(string a_patchTarget)
     {
-      if (s_PatchTarget.ToLower() == "dev")
+      if (a_patchTarget.ToLower() == "dev")
         return EPatchTarget.eDevStage;
 
-      if (s_PatchTarget.ToLower() == "production")
+      if (a_patchTarget.ToLower() == "production")
         return EPatchTarget.eProduction;
 
-      if (s_PatchTarget.ToLower() == "stage")
+      if (a_patchTarget.ToLower() == "stage")
         return EPatchTarget.eStage;
 
-      if (s_PatchTarget.ToLower() == "stable")
+      if (a_patchTarget.ToLower() == "stable")
         return EPatchTarget.eStable;
 
-      if (s_PatchTarget.ToLower() == "publictest" || s_PatchTarget.ToLower() == "pts")
+      if (a_patchTarget.ToLower() == "publictest" || a_patchTarget.ToLower() == "pts")
         return EPatchTarget.ePublicTest;
 
-      if (s_PatchTarget.ToLower() == "tournament")
+      if (a_patchTarget.ToLower() == "tournament")
         return EPatchTarget.eTournament;
 
-      if (s_PatchTarget.ToLower() == "test")
+      if (a_patchTarget.ToLower() == "test")
         return EPatchTarget.eTestStage;
 
-      throw new Exception("Could not determine the target enum from the string: " + s_PatchTarget);
+      throw new Exception("Could not determine the target enum from the string: " + a_patchTarget);
     }
 
     //-----------------------------------------------------------------------------------------------------------

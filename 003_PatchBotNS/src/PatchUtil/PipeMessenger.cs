@@ -35,27 +35,27 @@ namespace PatchUtil
           , null);
       }
 
-      SecurityIdentifier everyoneSid = null;
+      SecurityIdentifier systemSid = null;
       try
       {
-        everyoneSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid
+        systemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid
           , WindowsIdentity.GetCurrent().User.AccountDomainSid);
       }
       catch (Exception)
       {
-        everyoneSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid
+        systemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid
           , null);
       }
 
-      if (jaltevoUserSid == null || everyoneSid == null)
+      if (jaltevoUserSid == null || systemSid == null)
       {
         throw new Exception("Unable to get the correct security identifiers required to establish named pipe!");
       }
 
-      PipeAccessRule par = new PipeAccessRule(jaltevoUserSid, PipeAccessRights.ReadWrite, AccessControlType.Allow);
-      PipeAccessRule pasys = new PipeAccessRule(everyoneSid, PipeAccessRights.FullControl, AccessControlType.Allow);
-      m_ps.AddAccessRule(par);
-      m_ps.AddAccessRule(pasys);
+      PipeAccessRule usersRule = new PipeAccessRule(jaltevoUserSid, PipeAccessRights.ReadWrite, AccessControlType.Allow);
+      PipeAccessRule systemRule = new PipeAccessRule(systemSid, PipeAccessRights.FullControl, AccessControlType.Allow);
+      m_ps.AddAccessRule(usersRule);
+      m_ps.AddAccessRule(systemRule);
 
       m_inboundPipeName = inboundPipeName;
       m_outboundPipeName = outboundPipeName;
@@ -73,8 +73,8 @@ namespace PatchUtil
 
         // maxNumberOfServerInstances is 1, so a second PipeMessenger with the same inbound name
         // fails here, and the caller is told.
-        NamedPipeServerStream m_pipeStream = new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, /*in*/ 1024, /*out*/ 1024, m_ps);
-        m_pipeStream.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallback), m_pipeStream);
+        NamedPipeServerStream pipeServer = new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, /*in*/ 1024, /*out*/ 1024, m_ps);
+        pipeServer.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallback), pipeServer);
       }
       catch (Exception ex)
       {
@@ -197,7 +197,7 @@ namespace PatchUtil
         pipeStream.Close();
 
         if (pipeStream != null)
-          ((IDisposable)pipeStream).Dispose();
+          pipeStream.Dispose();
       }
       catch (Exception)
       {
