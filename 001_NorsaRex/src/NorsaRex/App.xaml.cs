@@ -49,10 +49,10 @@ namespace NorsaRex
                 Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
                 #region Setup logging
-                string theFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                string commonAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
-                string portalFolder = @"\Contoso Studio\JALTEVO Portal\Portal.log";
-                Logger.LogFilePath = theFolder + portalFolder;
+                string portalLogPath = @"\Contoso Studio\JALTEVO Portal\Portal.log";
+                Logger.LogFilePath = commonAppDataFolder + portalLogPath;
                 Logger.StartLogging();
                 Logger.Log("Starting JALTEVO Portal application.");
                 #endregion Setup logging

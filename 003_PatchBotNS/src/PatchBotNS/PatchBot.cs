@@ -1626,7 +1626,6 @@ namespace PatchBotNS
             }
 
             Log(string.Format("Patching file {0} of {1} - {2}", m_curPatchFileIndex, m_numPatchFiles, patchRelativePath));
-            PatchFilePair newpfp = new PatchFilePair();
 
             try
             {
@@ -1660,7 +1659,6 @@ namespace PatchBotNS
                 }
                 Directory.CreateDirectory(patchFileDir);
 
-                newpfp.PatchOp = patchOp;
                 switch (patchOp)
                 {
                     case EPatchOp.ePatchOp_Patch:
