@@ -182,11 +182,7 @@ namespace PatchUtil
                 {
                     if (response.Headers.Keys[i] == "ETag")
                     {
-                        // Takes the text after the first character up to the first ':'; a header
-                        // of "\"abc:1\"" gives "abc". One without a ':', such as "\"abc\"", gives
-                        // the tag without its quotes.
-                        int colon = response.Headers[i].IndexOf(':');
-                        md5Hash = (colon > 0) ? response.Headers[i].Substring(1, colon - 1) : response.Headers[i].Trim('"');
+                        md5Hash = md5FromETag(response.Headers[i]);
                         hasMd5 = true;
                         break;
                     }
@@ -199,6 +195,16 @@ namespace PatchUtil
             return md5Hash;
         }
         
+        /// <summary>
+        /// Takes the text after the first character up to the first ':'; a header of "\"abc:1\""
+        /// gives "abc". One without a ':', such as "\"abc\"", gives the tag without its quotes.
+        /// </summary>
+        private static string md5FromETag(string a_eTag)
+        {
+            int colon = a_eTag.IndexOf(':');
+            return (colon > 0) ? a_eTag.Substring(1, colon - 1) : a_eTag.Trim('"');
+        }
+
         /// <summary>
         /// Called at the start of every download so the timer never mixes counts from two files.
         /// </summary>
@@ -269,8 +275,7 @@ namespace PatchUtil
                     {
                         if (response.Headers.Keys[j] == "ETag")
                         {
-                            int colon = response.Headers[j].IndexOf(':');
-                            md5Hash = (colon > 0) ? response.Headers[j].Substring(1, colon - 1) : response.Headers[j].Trim('"');
+                            md5Hash = md5FromETag(response.Headers[j]);
                             hasMd5 = true;
                             break;
                         }

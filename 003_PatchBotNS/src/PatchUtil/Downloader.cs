@@ -162,9 +162,7 @@ namespace PatchUtil
                 {
                     if (response.Headers.Keys[i] == "ETag")
                     {
-                        // Get MD5 from ETag; one without a ':' is the tag without its quotes
-                        int colon = response.Headers[i].IndexOf(':');
-                        sMD5Hash = (colon > 0) ? response.Headers[i].Substring(1, colon - 1) : response.Headers[i].Trim('"');
+                        sMD5Hash = md5FromETag(response.Headers[i]);
                         bHasMD5Tag = true;
                         break;
                     }
@@ -177,6 +175,13 @@ namespace PatchUtil
             }
 
             return sMD5Hash;
+        }
+
+        // Get MD5 from ETag; one without a ':' is the tag without its quotes
+        private static string md5FromETag(string a_eTag)
+        {
+            int colon = a_eTag.IndexOf(':');
+            return (colon > 0) ? a_eTag.Substring(1, colon - 1) : a_eTag.Trim('"');
         }
 
         public void ResetEverything()
@@ -237,9 +242,7 @@ namespace PatchUtil
                     {
                         if (response.Headers.Keys[i] == "ETag")
                         {
-                            // Get MD5 from ETag; one without a ':' is the tag without its quotes
-                            int colon = response.Headers[i].IndexOf(':');
-                            md5Hash = (colon > 0) ? response.Headers[i].Substring(1, colon - 1) : response.Headers[i].Trim('"');
+                            md5Hash = md5FromETag(response.Headers[i]);
                             bHasMD5Tag = true;
                             break;
                         }
